@@ -17,14 +17,14 @@ int RtlGetVersion(VersionInfo *version)
 {
     const char *value = getenv("WINDOWS_VERSION"); unsigned major, minor, build; char extra;
     if (sscanf(value ? value : "10.0.22631", "%u.%u.%u%c", &major, &minor, &build, &extra) != 3) return (int)0xC000000D;
-    version->Major = major; version->Minor = minor; version->Build = build; version->Platform = 2;
+    version->Major = major; version->Minor = minor; version->Build = build;
     return 0;
 }
 
 void GetNativeSystemInfo(SystemInfo *info)
 {
     const char *value = getenv("WINDOWS_ARCH");
-    memset(info, 0, sizeof *info); info->PageSize = 4096; info->ProcessorCount = 1;
+    memset(info, 0, sizeof *info);
 #if defined(__x86_64__)
     info->Architecture = 9;
 #elif defined(__aarch64__)
