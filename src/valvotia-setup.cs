@@ -229,7 +229,7 @@ namespace TeldeTia
             try
             {
                 // This replaces the process-wide protocol setting with TLS 1.2 only.
-                Directory.CreateDirectory(directory); System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                Directory.CreateDirectory(directory); ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                 worker.ReportProgress(1, "جارٍ معرفة أحدث نسخة…");
                 var release = Package.Parse(ReadFeed(channel.Feed), channel);
                 if (cancelled) return;
